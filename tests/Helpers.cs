@@ -3,9 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
-using System.Threading.Tasks;
 using System.Windows.Forms;
-using Kodolvaso;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]

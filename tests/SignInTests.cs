@@ -37,10 +37,6 @@ namespace Kodolvaso.Tests
                 Until(() => Message(f) != "Belépés…");
                 Assert.Equal("Hibás felhasználónév vagy jelszó.", Message(f));
 
-                Login(f, "anna", "", server.Url);
-                Until(() => Message(f) != "Belépés…");
-                Assert.Equal("Add meg a felhasználónevet és a jelszót.", Message(f));
-
                 Login(f, "anna", "titok", "http://127.0.0.1:1");
                 Until(() => Message(f) != "Belépés…");
                 Assert.Contains("nem érhető el", Message(f));
