@@ -45,7 +45,8 @@ namespace Kodolvaso.Tests
     }
 
     /// <summary>
-    /// Every test starts with no saved files and runs the forms' message loop on its own thread.
+    /// Every test starts with no saved files; async continuations come back through the forms' message
+    /// loop, which Until pumps on the test thread.
     /// </summary>
     public abstract class UiTest
     {
