@@ -89,7 +89,7 @@ namespace Kodolvaso
             var data = await Send(HttpMethod.Get, "/api/codes?since=" + since, null);
             var items = new List<CodeItem>();
             // A missing "items" key throws; items present but not a list count as empty.
-            var arr = data["items"] as ArrayList ?? new ArrayList();
+            var arr = data["items"] as IList ?? new ArrayList();
             foreach (var o in arr)
             {
                 var m = o as Dictionary<string, object>;
