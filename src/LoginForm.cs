@@ -1,8 +1,5 @@
 using System;
 using System.Drawing;
-using System.Net.Http;
-using System.Security.Cryptography;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
 namespace Kodolvaso
